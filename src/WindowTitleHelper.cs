@@ -38,12 +38,16 @@ internal static class WindowTitleHelper
         {
             string currentLabel;
             lock (LabelLock) { currentLabel = label; }
-            HashSet<IntPtr> visible = new HashSet<IntPtr>();
+            HashSet<IntPtr> seen = new HashSet<IntPtr>();
             EnumWindows(delegate (IntPtr window, IntPtr ignored)
             {
                 uint processId;
                 GetWindowThreadProcessId(window, out processId);
-                if ((int)processId != browserPid || !IsWindowVisible(window)) return true;
+                if ((int)processId != browserPid) return true;
+                // Seen even while hidden or untitled, so a window shown again keeps its base title
+                // instead of taking its prefixed title for a new one.
+                seen.Add(window);
+                if (!IsWindowVisible(window)) return true;
                 StringBuilder current = new StringBuilder(2048);
                 if (GetWindowText(window, current, current.Capacity) <= 0) return true;
                 string actual = current.ToString();
@@ -64,13 +68,12 @@ internal static class WindowTitleHelper
                 // Recorded even when no write happened, so a title that already matched is still
                 // recognised as ours on the next pass.
                 state.Applied = wanted;
-                visible.Add(window);
                 return true;
             }, IntPtr.Zero);
             List<IntPtr> gone = new List<IntPtr>();
             // Handles not seen this pass are dropped, so a reused handle starts with fresh state
             // rather than an old base title.
-            foreach (IntPtr handle in titles.Keys) if (!visible.Contains(handle)) gone.Add(handle);
+            foreach (IntPtr handle in titles.Keys) if (!seen.Contains(handle)) gone.Add(handle);
             foreach (IntPtr handle in gone) titles.Remove(handle);
             Thread.Sleep(250);
         }
@@ -97,7 +100,8 @@ internal static class WindowTitleHelper
 
     private static bool IsRunning(int processId)
     {
-        try { return !Process.GetProcessById(processId).HasExited; }
+        // Disposed at once, as this runs four times a second for as long as the browser does.
+        try { using (Process process = Process.GetProcessById(processId)) return !process.HasExited; }
         catch { return false; }
     }
 }
